@@ -1,0 +1,1178 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using Room.Utils;
+using Room.World_;
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace Room
+{
+public class Server : MonoBehaviour
+{
+    public static Server Instance { get; private set; }
+    public static int Host { get; private set; }
+    public static int WebHost { get; private set; }
+    public static int ReliableChannel { get; private set; } = -1;
+    public static int ReliableFragmentedChannel { get; private set; } = -1;
+    public static int UnReliableFragmentedChannel { get; private set; } = -1;
+    public static bool IsInitilized { get; private set; } = false;
+
+    static int MaxPlayerCount = 100;
+    public static List<Listener> Listeners = new List<Listener>();
+
+    public static Dictionary<int, Player> Players = new Dictionary<int, Player>();
+    public static Dictionary<int, Coroutine> DisconnectCrorutines = new Dictionary<int, Coroutine>();
+    public static Dictionary<int, Clan> Clans = new Dictionary<int, Clan>();
+    public static DateTime StartTime;
+    private static byte[] buffer = new byte[65535];
+    private static byte[] sendBuffer = new byte[65535];
+
+    void Start()
+    {
+        Instance = this;
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        NetworkTransport.Init(new GlobalConfig());
+        var config = new ConnectionConfig();
+        config.FragmentSize = 900;
+        ReliableChannel = config.AddChannel(QosType.Reliable);
+        ReliableFragmentedChannel = config.AddChannel(QosType.ReliableFragmented);
+        UnReliableFragmentedChannel = config.AddChannel(QosType.UnreliableFragmented);
+        config.WebSocketReceiveBufferMaxSize = 45000;
+        config.UdpSocketReceiveBufferMaxSize = 45000;
+
+        if (File.Exists("certificate.crt") && File.Exists("ca_bundle.crt") && File.Exists("private.key"))
+        {
+            config.SSLCertFilePath = "certificate.crt";
+            config.SSLCAFilePath = "ca_bundle.crt";
+            config.SSLPrivateKeyFilePath = "private.key";
+        }
+
+        var topology = new HostTopology(config, 1000);
+        Host = NetworkTransport.AddHost(topology, 8567, "0.0.0.0");
+        WebHost = NetworkTransport.AddWebsocketHost(topology, 8568, "0.0.0.0");
+        StartTime = DateTime.Now;
+
+        World_.World.Init();
+        IsInitilized = true;
+    }
+
+    void Update()
+    {
+        if (!IsInitilized) return;
+        NetworkEventType type;
+        do
+        {
+            type = NetworkTransport.Receive(out var host, out var connection, out var channel, buffer, buffer.Length, out var recSize, out var error);
+            switch (type)
+            {
+                case NetworkEventType.DataEvent:
+                    if (buffer[0] != 117)
+                    {
+                        if (buffer[0] != 1 && buffer[0] != 7)
+                            Debug.Log($"Data: {(ReceiveMessageType)buffer[0]}");
+
+                        ExecuteRequest((ReceiveMessageType)buffer[0], host, connection);
+                    }
+
+                    break;
+                case NetworkEventType.ConnectEvent:
+                    Debug.Log("Listener Connected");
+                    Listeners.Add(new Listener(host, connection));
+                    var index = 0;
+                    sendBuffer[index++] = (byte)SendMessageType.UpdateOnlinePlayers;
+                    index = CopyBuffer(BitConverter.GetBytes(Players.Count), sendBuffer, index, 0);
+                    index = CopyBuffer(BitConverter.GetBytes(MaxPlayerCount), sendBuffer, index, 0);
+                    Send(sendBuffer, 9, host, connection, ReliableChannel);
+                    break;
+                case NetworkEventType.DisconnectEvent:
+                    for (int i = 0; i < Listeners.Count; i++)
+                    {
+                        if (Listeners[i].Host == host && Listeners[i].Connection == connection)
+                        {
+                            Debug.Log("Listener Disconnected");
+                            Listeners.RemoveAt(i);
+                            return;
+                        }
+                    }
+
+                    foreach (var player in Players.Values)
+                    {
+                        if (player.Host == host && player.Connection == connection)
+                        {
+                            Debug.Log("Player Disconnected");
+                            player.disconnected = true;
+                            DisconnectCrorutines[player.ID] = StartCoroutine(DissconnectCoroutine(player));
+                            break;
+                        }
+                    }
+
+                    break;
+            }
+        } while (type != NetworkEventType.Nothing);
+    }
+
+    private IEnumerator DissconnectCoroutine(Player player)
+    {
+        yield return new WaitForSeconds(60);
+
+        DisconnectCrorutines.Remove(player.ID);
+        Players.Remove(player.ID);
+        Destroy(player.Character.gameObject);
+        if (player.Clan != null)
+        {
+            if (player.Clan.Owner == player)
+                Clans.Remove(player.Clan.ID);
+            else
+                player.Clan.Members.Remove(player);
+        }
+
+        sendBuffer[0] = (byte)SendMessageType.PlayerDisconnect;
+        CopyBuffer(BitConverter.GetBytes(player.ID), sendBuffer, 1, 0);
+
+        foreach (var playerInfo in Players.Values)
+        {
+            playerInfo.Send(ReliableChannel, sendBuffer, 5);
+        }
+
+        var index = 0;
+        sendBuffer[index++] = (byte)SendMessageType.UpdateOnlinePlayers;
+        index = CopyBuffer(BitConverter.GetBytes(Players.Count), sendBuffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(MaxPlayerCount), sendBuffer, index, 0);
+        for (int i = 0; i < Listeners.Count; i++)
+        {
+            Send(sendBuffer, 9, Listeners[i].Host, Listeners[i].Connection, ReliableChannel);
+        }
+    }
+
+    public static int CopyBuffer(byte[] fromBuffer, byte[] toBuffer, int index, int fromStart = 0, int fromEnd = -1)
+    {
+        if (fromEnd == -1)
+            fromEnd = fromBuffer.Length;
+        for (int i = fromStart; i < fromEnd; i++)
+        {
+            toBuffer[i + index - fromStart] = fromBuffer[i];
+        }
+
+        return index + fromBuffer.Length;
+    }
+
+    public static void ExecuteRequest(ReceiveMessageType msgType, int host, int connection)
+    {
+        switch (msgType)
+        {
+            case ReceiveMessageType.MovePlayer:
+            {
+                var id_0 = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(id_0, out var playerInfo))
+                {
+                    playerInfo.Character.Transform.position = new Vector2(BitConverter.ToSingle(buffer, 5),
+                        BitConverter.ToSingle(buffer, 9));
+                    playerInfo.Character.Rigidbody.velocity = new Vector2(BitConverter.ToSingle(buffer, 17),
+                        BitConverter.ToSingle(buffer, 21));
+                    playerInfo.Character.Transform.eulerAngles = new Vector3(0, 0, BitConverter.ToSingle(buffer, 13));
+                    playerInfo.HasConnection = true;
+                    playerInfo.MovesCount++;
+                    playerInfo.AllPing += (DateTime.Now - Players[id_0].lastMoveTime).Milliseconds;
+                    playerInfo.lastMoveTime = DateTime.Now;
+
+                    var playerPosX = playerInfo.Character.Transform.position.x;
+                    var playerPosY = playerInfo.Character.Transform.position.y;
+
+                    var bufferInd = 0;
+                    sendBuffer[bufferInd++] = (byte)SendMessageType.PlayersMove;
+                    var count = 0;
+                    bufferInd = 5;
+                    foreach (var otherPlayer in Players.Values)
+                    {
+                        if (otherPlayer == playerInfo)
+                            continue;
+                        var deltaPosX = otherPlayer.Character.Transform.position.x - playerPosX;
+                        var deltaPosY = otherPlayer.Character.Transform.position.y - playerPosY;
+                        if (deltaPosX * deltaPosX + deltaPosY * deltaPosY < 30*30)
+                        {
+                            count++;
+                            bufferInd = CopyBuffer(BitConverter.GetBytes(otherPlayer.ID), sendBuffer, bufferInd, 0);
+                            bufferInd = CopyBuffer(
+                                BitConverter.GetBytes(otherPlayer.Character.Transform.position.x),
+                                sendBuffer, bufferInd, 0);
+                            bufferInd = CopyBuffer(
+                                BitConverter.GetBytes(otherPlayer.Character.Transform.position.y),
+                                sendBuffer, bufferInd, 0);
+                            bufferInd = CopyBuffer(
+                                BitConverter.GetBytes(otherPlayer.Character.Transform.eulerAngles.z),
+                                sendBuffer, bufferInd, 0);
+                            bufferInd = CopyBuffer(
+                                BitConverter.GetBytes(otherPlayer.Character.Rigidbody.velocity.x),
+                                sendBuffer, bufferInd, 0);
+                            bufferInd = CopyBuffer(
+                                BitConverter.GetBytes(otherPlayer.Character.Rigidbody.velocity.y),
+                                sendBuffer, bufferInd, 0);
+                        }
+                    }
+
+                    CopyBuffer(BitConverter.GetBytes(count), sendBuffer, 1, 0);
+
+                    int ind2 = bufferInd;
+                    int count2 = 0;
+                    bufferInd += 4;
+                    foreach (var mob in World_.World.Mobs.Values)
+                    {
+                        var deltaPosX = mob.Transform.position.x - playerPosX;
+                        var deltaPosY = mob.Transform.position.y - playerPosY;
+                        if (deltaPosX * deltaPosX + deltaPosY * deltaPosY < 30 * 30)
+                        {
+                            count2++;
+                            bufferInd = CopyBuffer(BitConverter.GetBytes(mob.ID), sendBuffer, bufferInd, 0);
+                            bufferInd = CopyBuffer(BitConverter.GetBytes(mob.Transform.position.x),
+                                sendBuffer, bufferInd, 0);
+                            bufferInd = CopyBuffer(BitConverter.GetBytes(mob.Transform.position.y),
+                                sendBuffer, bufferInd, 0);
+                            bufferInd = CopyBuffer(BitConverter.GetBytes(mob.Transform.eulerAngles.z),
+                                sendBuffer, bufferInd, 0);
+                            bufferInd = CopyBuffer(BitConverter.GetBytes(mob.Rigidbody.velocity.x),
+                                sendBuffer, bufferInd, 0);
+                            bufferInd = CopyBuffer(BitConverter.GetBytes(mob.Rigidbody.velocity.y),
+                                sendBuffer, bufferInd, 0);
+                        }
+                    }
+
+
+                    CopyBuffer(BitConverter.GetBytes(count2), sendBuffer, ind2, 0);
+                    if (count + count2 > 0)
+                        playerInfo.Send(UnReliableFragmentedChannel, sendBuffer, bufferInd);
+                }
+
+                break;
+            }
+            case ReceiveMessageType.NoMovePlayer:
+                var id_ = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(id_, out var _playerInfo))
+                {
+                    var playerPosX = _playerInfo.Character.Transform.position.x;
+                    var playerPosY = _playerInfo.Character.Transform.position.y;
+
+
+                    var bufferInd = 0;
+                    sendBuffer[bufferInd++] = (byte)SendMessageType.PlayersMove;
+                    var count = 0;
+                    bufferInd = 5;
+                    foreach (var otherPlayer in Players.Values)
+                    {
+                        if (otherPlayer == _playerInfo)
+                            continue;
+                        var deltaPosX = otherPlayer.Character.Transform.position.x - playerPosX;
+                        var deltaPosY = otherPlayer.Character.Transform.position.y - playerPosY;
+                        if (deltaPosX * deltaPosX + deltaPosY * deltaPosY < 30*30)
+                        {
+                            count++;
+                            bufferInd = CopyBuffer(BitConverter.GetBytes(otherPlayer.ID), sendBuffer, bufferInd, 0);
+                            bufferInd = CopyBuffer(
+                                BitConverter.GetBytes(otherPlayer.Character.Transform.position.x),
+                                sendBuffer, bufferInd, 0);
+                            bufferInd = CopyBuffer(
+                                BitConverter.GetBytes(otherPlayer.Character.Transform.position.y),
+                                sendBuffer, bufferInd, 0);
+                            bufferInd = CopyBuffer(
+                                BitConverter.GetBytes(otherPlayer.Character.Transform.eulerAngles.z),
+                                sendBuffer, bufferInd, 0);
+                            bufferInd = CopyBuffer(
+                                BitConverter.GetBytes(otherPlayer.Character.Rigidbody.velocity.x),
+                                sendBuffer, bufferInd, 0);
+                            bufferInd = CopyBuffer(
+                                BitConverter.GetBytes(otherPlayer.Character.Rigidbody.velocity.y),
+                                sendBuffer, bufferInd, 0);
+                        }
+                    }
+
+                    CopyBuffer(BitConverter.GetBytes(count), sendBuffer, 1, 0);
+
+                    int ind2 = bufferInd;
+                    int count2 = 0;
+                    bufferInd += 4;
+                    foreach (var mob in World_.World.Mobs.Values)
+                    {
+                        var deltaPosX = mob.Transform.position.x - playerPosX;
+                        var deltaPosY = mob.Transform.position.y - playerPosY;
+                        if (deltaPosX * deltaPosX + deltaPosY * deltaPosY < 30 * 30)
+                        {
+                            count2++;
+                            bufferInd = CopyBuffer(BitConverter.GetBytes(mob.ID), sendBuffer, bufferInd, 0);
+                            bufferInd = CopyBuffer(BitConverter.GetBytes(mob.Transform.position.x),
+                                sendBuffer, bufferInd, 0);
+                            bufferInd = CopyBuffer(BitConverter.GetBytes(mob.Transform.position.y),
+                                sendBuffer, bufferInd, 0);
+                            bufferInd = CopyBuffer(BitConverter.GetBytes(mob.Transform.eulerAngles.z),
+                                sendBuffer, bufferInd, 0);
+                            bufferInd = CopyBuffer(BitConverter.GetBytes(mob.Rigidbody.velocity.x),
+                                sendBuffer, bufferInd, 0);
+                            bufferInd = CopyBuffer(BitConverter.GetBytes(mob.Rigidbody.velocity.y),
+                                sendBuffer, bufferInd, 0);
+                        }
+                    }
+
+
+                    CopyBuffer(BitConverter.GetBytes(count2), sendBuffer, ind2, 0);
+
+                    if (count + count2 > 0)
+                        _playerInfo.Send(UnReliableFragmentedChannel, sendBuffer, bufferInd);
+                }
+
+                break;
+            case ReceiveMessageType.Join:
+                for (int i = 0; i < Listeners.Count; i++)
+                {
+                    if (Listeners[i].Host == host && Listeners[i].Connection == connection)
+                    {
+                        Listeners.RemoveAt(i);
+                        break;
+                    }
+                }
+
+                var id = BitConverter.ToInt64(buffer, 1);
+                Action a = null;
+                foreach (var player in Players.Values)
+                {
+                    if (player.AccountID == id ||
+                        (player.Host == host && player.Connection == connection))
+                    {
+                        a = () =>
+                        {
+                            if (DisconnectCrorutines.TryGetValue(player.ID, out var _coroutine))
+                            {
+                                Instance.StopCoroutine(_coroutine);
+                                DisconnectCrorutines.Remove(player.ID);
+                            }
+
+                            Players.Remove(player.ID);
+                            Destroy(player.Character.gameObject);
+                            if (player.Clan != null)
+                            {
+                                if (player.Clan.Owner == player)
+                                    Clans.Remove(player.Clan.ID);
+                                else
+                                    player.Clan.Members.Remove(player);
+                            }
+
+                            sendBuffer[0] = (byte)SendMessageType.PlayerDisconnect;
+                            CopyBuffer(BitConverter.GetBytes(player.ID), sendBuffer, 1, 0);
+
+                            foreach (var playerInfo in Players.Values)
+                            {
+                                playerInfo.Send(ReliableChannel, sendBuffer, 5);
+                            }
+
+                            var index1 = 0;
+                            sendBuffer[index1++] = (byte)SendMessageType.UpdateOnlinePlayers;
+                            index1 = CopyBuffer(BitConverter.GetBytes(Players.Count), sendBuffer, index1, 0);
+                            index1 = CopyBuffer(BitConverter.GetBytes(MaxPlayerCount), sendBuffer, index1, 0);
+                            for (int i = 0; i < Listeners.Count; i++)
+                            {
+                                Send(sendBuffer, 9, Listeners[i].Host, Listeners[i].Connection, ReliableChannel);
+                            }
+                        };
+                    }
+                }
+
+                a?.Invoke();
+
+                if (Players.Count < MaxPlayerCount)
+                {
+                    var nickLength = BitConverter.ToInt32(buffer, 9);
+                    var nick = Encoding.UTF8.GetString(buffer, 13, nickLength);
+                    var skin = BitConverter.ToInt32(buffer, 13 + nickLength);
+                    Debug.Log(nick + " joined room");
+                    var player = new Player(connection, host, id, nick, skin);
+                    int initSize1 = 0;
+                    int initSize2 = 0;
+                    foreach (var _player in Players.Values)
+                    {
+                        initSize1 += System.Text.Encoding.UTF8.GetBytes(_player.Nickname).Length;
+                        initSize2 += 4 + 24 * _player.Buildings.Count;
+                    }
+                    int initSize3 = 4;
+
+                    foreach (var _clan in Clans.Values)
+                    {
+                        initSize3 += System.Text.Encoding.UTF8.GetBytes(_clan.Name).Length +
+                                     _clan.Members.Count * 4 + 16;
+                    }
+                    int totalInitSize = 29 + Players.Count * (40 + CharacterAbilities.DataSize) + initSize1 +
+                                        World_.World.BufferSize + initSize2 + initSize3;
+                    var index = 0;
+                    sendBuffer[index++] = (byte)SendMessageType.Initialize;
+
+                    index = CopyBuffer(BitConverter.GetBytes(player.ID), sendBuffer, index, 0);
+                    index = CopyBuffer(BitConverter.GetBytes(Players.Count), sendBuffer, index, 0);
+                    var _playerName = Encoding.UTF8.GetBytes(nick);
+                    var sentR = new byte[_playerName.Length + 29];
+                    int index_ = 0;
+                    sentR[index_++] = (byte)SendMessageType.NewPlayer;
+                    index_ = CopyBuffer(BitConverter.GetBytes(player.ID), sentR, index_, 0);
+                    index_ = CopyBuffer(BitConverter.GetBytes(player.AccountID), sentR, index_, 0);
+                    index_ = CopyBuffer(BitConverter.GetBytes(_playerName.Length), sentR, index_, 0);
+                    index_ = CopyBuffer(_playerName, sentR, index_, 0);
+                    index_ = CopyBuffer(BitConverter.GetBytes(skin), sentR, index_, 0);
+                    index_ = CopyBuffer(BitConverter.GetBytes(player.Character.Transform.position.x), sentR, index_, 0);
+                    index_ = CopyBuffer(BitConverter.GetBytes(player.Character.Transform.position.y), sentR, index_, 0);
+                    foreach (var playerInfo in Players.Values)
+                    {
+                        byte[] nickname = Encoding.UTF8.GetBytes(playerInfo.Nickname);
+                        index = CopyBuffer(BitConverter.GetBytes(playerInfo.ID), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(playerInfo.AccountID), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(nickname.Length), sendBuffer, index, 0);
+                        index = CopyBuffer(nickname, sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(playerInfo.Character.Health), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(playerInfo.SkinID), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(playerInfo.Rating), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(playerInfo.Character.Transform.position.x), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(playerInfo.Character.Transform.position.y), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(playerInfo.Character.ToolID), sendBuffer, index, 0);
+                        index = CopyBuffer(playerInfo.Character.Abilities.Serialize(), sendBuffer, index, 0);
+
+                        index = CopyBuffer(BitConverter.GetBytes(playerInfo.Buildings.Count), sendBuffer, index, 0);
+                        foreach (var building in playerInfo.Buildings.Values)
+                        {
+                            index = CopyBuffer(BitConverter.GetBytes(building.ID), sendBuffer, index, 0);
+                            index = CopyBuffer(BitConverter.GetBytes(building.ResourceID), sendBuffer, index, 0);
+                            index = CopyBuffer(BitConverter.GetBytes(building.Health), sendBuffer, index, 0);
+                            index = CopyBuffer(BitConverter.GetBytes(building.Transform.position.x), sendBuffer, index, 0);
+                            index = CopyBuffer(BitConverter.GetBytes(building.Transform.position.y), sendBuffer, index, 0);
+                            index = CopyBuffer(BitConverter.GetBytes(building.Transform.eulerAngles.z), sendBuffer, index, 0);
+                        }
+                        playerInfo.Send(ReliableChannel, sentR, sentR.Length);
+                    }
+
+                    index = CopyBuffer(BitConverter.GetBytes(player.Character.Transform.position.x), sendBuffer, index, 0);
+                    index = CopyBuffer(BitConverter.GetBytes(player.Character.Transform.position.y), sendBuffer, index, 0);
+
+                    index = CopyBuffer(BitConverter.GetBytes(World_.World.Environment.Count), sendBuffer, index, 0);
+                    foreach (var environment in World_.World.Environment.Values)
+                    {
+                        index = CopyBuffer(BitConverter.GetBytes(environment.ID), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(environment.ResourceID), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(environment.Transform.localScale.x), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(environment.Transform.position.x), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(environment.Transform.position.y), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(environment.Transform.eulerAngles.z), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(environment.Health), sendBuffer, index, 0);
+                    }
+
+                    index = CopyBuffer(BitConverter.GetBytes(World_.World.Mobs.Count), sendBuffer, index, 0);
+                    foreach (var mob in World_.World.Mobs.Values)
+                    {
+                        index = CopyBuffer(BitConverter.GetBytes(mob.ID), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(mob.ResourceID), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(mob.Transform.localScale.x), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(mob.Transform.position.x), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(mob.Transform.position.y), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(mob.Transform.eulerAngles.z), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(mob.Health), sendBuffer, index, 0);
+                    }
+
+                    index = CopyBuffer(BitConverter.GetBytes(World_.World.Statues.Count), sendBuffer, index, 0);
+                    foreach (var statue in World_.World.Statues.Values)
+                    {
+                        index = CopyBuffer(BitConverter.GetBytes(statue.ID), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(statue.ResourceID), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(statue.transform.position.x), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(statue.transform.position.y), sendBuffer, index, 0);
+                    }
+
+                    index = CopyBuffer(BitConverter.GetBytes((int)(DateTime.Now - StartTime).TotalSeconds % 720), sendBuffer, index, 0);
+                    index = CopyBuffer(BitConverter.GetBytes(Clans.Count), sendBuffer, index, 0);
+                    foreach (var clan in Clans.Values)
+                    {
+                        byte[] clanNameB = Encoding.UTF8.GetBytes(clan.Name);
+                        index = CopyBuffer(BitConverter.GetBytes(clan.ID), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(clanNameB.Length), sendBuffer, index, 0);
+                        index = CopyBuffer(clanNameB, sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes((clan.Owner?.ID ?? -1)), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(clan.Members.Count), sendBuffer, index, 0);
+                        for (int i = 0; i < clan.Members.Count; i++)
+                        {
+                            index = CopyBuffer(BitConverter.GetBytes(clan.Members[i].ID), sendBuffer, index, 0);
+                        }
+                    }
+
+                    player.Send(ReliableFragmentedChannel, sendBuffer, totalInitSize);
+                    Players.Add(player.ID, player);
+                    var index2 = 0;
+                    sendBuffer[index2++] = (byte)SendMessageType.UpdateOnlinePlayers;
+                    index2 = CopyBuffer(BitConverter.GetBytes(Players.Count), sendBuffer, index2, 0);
+                    index2 = CopyBuffer(BitConverter.GetBytes(MaxPlayerCount), sendBuffer, index2, 0);
+                    for (int i = 0; i < Listeners.Count; i++)
+                    {
+                        Send(sendBuffer, 9, Listeners[i].Host, Listeners[i].Connection, ReliableChannel);
+                    }
+                }
+                else
+                {
+                    var index = 0;
+                    sendBuffer[index++] = (byte)SendMessageType.Disconnect;
+                    sendBuffer[index++] = (byte)DisconnectReason.TooMuchPlayers;
+                    Send(sendBuffer, 2, host, connection, ReliableChannel);
+                }
+
+                break;
+            case ReceiveMessageType.Reconnect:
+                var oldid = BitConverter.ToInt32(buffer, 1);
+
+                if (DisconnectCrorutines.TryGetValue(oldid, out var oldCoroutine))
+                {
+                    DisconnectCrorutines.Remove(oldid);
+                    Instance.StopCoroutine(oldCoroutine);
+                    var player = Players[oldid];
+                    player.ChangeConnection(host, connection);
+                    SendReconnect(player);
+                }
+                else
+                {
+                    var index = 0;
+                    sendBuffer[index++] = (byte)SendMessageType.Disconnect;
+                    sendBuffer[index++] = (byte)DisconnectReason.Reconnect;
+                    Send(sendBuffer, 2, host, connection, ReliableChannel);
+                }
+
+                break;
+            case ReceiveMessageType.PlayerAnimation:
+                buffer[0] = (byte)SendMessageType.PlayerAnimation;
+
+                foreach (var playerInfo in Players.Values)
+                {
+                    playerInfo.Send(ReliableChannel, buffer, 6);
+                }
+
+                break;
+            case ReceiveMessageType.MobAnimation:
+                buffer[0] = (byte)SendMessageType.MobAnimation;
+                foreach (var playerInfo in Players.Values)
+                {
+                    playerInfo.Send(ReliableChannel, buffer, 9);
+                }
+
+                break;
+            case ReceiveMessageType.PlayerTool:
+                buffer[0] = (byte)SendMessageType.PlayerUse;
+                var id_1 = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(id_1, out var playerInfo3))
+                {
+                    var toolID = BitConverter.ToInt32(buffer, 5);
+                    playerInfo3.Character.ToolID = toolID;
+                    foreach (var playerInfo in Players.Values)
+                    {
+                        playerInfo.Send(ReliableChannel, buffer, 9);
+                    }
+                }
+
+                break;
+            case ReceiveMessageType.CreateBullet:
+                buffer[0] = (byte)SendMessageType.CreateBullet;
+                foreach (var playerInfo in Players.Values)
+                {
+                    playerInfo.Send(ReliableChannel, buffer, 21);
+                }
+
+                break;
+            case ReceiveMessageType.EnvironmentDamage:
+            {
+                var id_2 = BitConverter.ToInt32(buffer, 1);
+                if (World_.World.Environment.TryGetValue(id_2, out var environment))
+                {
+                    var damage = BitConverter.ToInt32(buffer, 5);
+                    environment.Health -= damage;
+                    CopyBuffer(BitConverter.GetBytes(environment.Health), buffer, 5, 0);
+                    int bufferSize = 21;
+                    if (environment.Health <= 0)
+                    {
+                        Debug.Log($"Environment Destroy {{ID:{id_2}}}");
+                        bufferSize = 21 + (environment.Loot.Length * 5) + 4;
+                        CopyBuffer(BitConverter.GetBytes(environment.Loot.Length), buffer, 21);
+                        int _index = 25;
+                        for (int i = 0; i < environment.Loot.Length; i++)
+                        {
+                            buffer[_index++] = (byte)environment.Loot[i].Type;
+                            _index = CopyBuffer(BitConverter.GetBytes(environment.Loot[i].Count), buffer, _index, 0);
+                        }
+
+                        World_.World.Environment.Remove(id_2);
+                        SpawnEnvironment(NetworkResources.Environment[environment.ResourceID]);
+
+                        Destroy(environment.gameObject);
+                    }
+
+                    buffer[0] = (byte)SendMessageType.DamageEnvironment;
+                    foreach (var playerInfo in Players.Values)
+                    {
+                        playerInfo.Send(ReliableChannel, buffer, bufferSize);
+                    }
+                }
+
+                break;
+            }
+            case ReceiveMessageType.MobDamage:
+            {
+                var id_3 = BitConverter.ToInt32(buffer, 1);
+                if (World_.World.Mobs.TryGetValue(id_3, out var mob))
+                {
+                    var damage = BitConverter.ToInt32(buffer, 5);
+                    mob.Health -= damage;
+                    CopyBuffer(BitConverter.GetBytes(mob.Health), buffer, 5, 0);
+                    var playerIndex = BitConverter.ToInt32(buffer, 21);
+                    IHealth player = playerIndex >= 0 ? Players[playerIndex].Character : null;
+                    int bufferSize = 25;
+                    int index1 = 0;
+                    if (mob.Health <= 0)
+                    {
+                        Debug.Log($"Mob Destroy {{ID:{id_3}}}");
+                        bufferSize = 25 + (mob.Loot.Length * 5) + 4;
+                        CopyBuffer(BitConverter.GetBytes(mob.Loot.Length), buffer, 25);
+                        index1 = 29;
+                        for (int i = 0; i < mob.Loot.Length; i++)
+                        {
+                            buffer[index1++] = (byte)mob.Loot[i].Type;
+                            index1 = CopyBuffer(BitConverter.GetBytes(mob.Loot[i].Count), buffer, index1, 0);
+                        }
+
+                        World_.World.Mobs.Remove(id_3);
+
+                        Destroy(mob.gameObject);
+
+                        buffer[0] = (byte)SendMessageType.DamageMob;
+                        foreach (var playerInfo in Players.Values)
+                        {
+                            playerInfo.Send(ReliableChannel, buffer, bufferSize);
+                        }
+
+                        mob.OnDead(player);
+                        return;
+                    }
+
+                    buffer[0] = (byte)SendMessageType.DamageMob;
+                    foreach (var playerInfo in Players.Values)
+                    {
+                        playerInfo.Send(ReliableChannel, buffer, bufferSize);
+                    }
+
+                    Vector2 pos = default;
+                    pos.x = BitConverter.ToSingle(buffer, 9);
+                    pos.y = BitConverter.ToSingle(buffer, 13);
+                    var knockBackForce = BitConverter.ToSingle(buffer, 17);
+                    mob.AddKnockback(pos, knockBackForce);
+                    mob.OnHit(player);
+                }
+
+                break;
+            }
+            case ReceiveMessageType.PlayerDamage:
+            {
+                buffer[0] = (byte)SendMessageType.DamagePlayer;
+                var id_5 = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(id_5, out var playerInfo_5))
+                {
+                    if (playerInfo_5.Character.Health > 0)
+                    {
+                        var damage = BitConverter.ToInt32(buffer, 5);
+                        playerInfo_5.Character.Health -= damage;
+                        if (playerInfo_5.Character.Health <= 0)
+                        {
+                            playerInfo_5.Character.gameObject.SetActive(false);
+                            playerInfo_5.Rating = 0;
+                            var idd = BitConverter.ToInt32(buffer, 21);
+                            if (idd >= 0 && Players.TryGetValue(idd, out var playerInfo_6))
+                            {
+                                playerInfo_6.Rating++;
+                            }
+                        }
+
+                        CopyBuffer(BitConverter.GetBytes(playerInfo_5.Character.Health), buffer, 5, 0);
+                        foreach (var playerInfo_7 in Players.Values)
+                        {
+                            playerInfo_7.Send(ReliableChannel, buffer, 25);
+                        }
+                    }
+                }
+
+                break;
+            }
+            case ReceiveMessageType.ChatMessage:
+            {
+                buffer[0] = (byte)SendMessageType.ChatMessage;
+                var count  = BitConverter.ToInt32(buffer, 5) + 9;
+                foreach (var playerInfo in Players.Values)
+                {
+                    playerInfo.Send(ReliableChannel, buffer, count);
+                }
+
+                break;
+            }
+            case ReceiveMessageType.BuildingDamage:
+                var id_4 = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(id_4, out var playerInfo_2))
+                {
+                    var id_0_0 = BitConverter.ToInt32(buffer, 5);
+                    var damage = BitConverter.ToInt32(buffer, 9);
+                    if (playerInfo_2.Buildings.TryGetValue(id_0_0, out var building))
+                    {
+                        building.Health -= damage;
+                        CopyBuffer(BitConverter.GetBytes(building.Health), buffer, 9, 0);
+                        int bufferSize = 25;
+                        if (building.Health <= 0)
+                        {
+                            bufferSize = 29 + 5 * building.Loot.Length;
+                            int _index = 25;
+                            _index = CopyBuffer(BitConverter.GetBytes(building.Loot.Length), buffer, _index, 0);
+                            for (int i = 0; i < building.Loot.Length; i++)
+                            {
+                                buffer[_index++] = (byte)building.Loot[i].Type;
+                                _index = CopyBuffer(BitConverter.GetBytes(building.Loot[i].Count), buffer, _index, 0);
+                            }
+
+                            playerInfo_2.Buildings.Remove(id_0_0);
+                            playerInfo_2.BuildingsCounts[building.BuildingID]--;
+                            Destroy(building.gameObject);
+                        }
+
+                        buffer[0] = (byte)SendMessageType.BuildingDamage;
+                        foreach (var playerInfo_3 in Players.Values)
+                        {
+                            playerInfo_3.Send(ReliableChannel, buffer, bufferSize);
+                        }
+                    }
+                }
+
+                break;
+            case ReceiveMessageType.PlayerHeal:
+                buffer[0] = (byte)SendMessageType.PlayerHeal;
+                var id_6 = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(id_6, out var playerInfo_8))
+                {
+                    var healAmount = BitConverter.ToInt32(buffer, 5);
+                    playerInfo_8.Character.Health += healAmount;
+                    CopyBuffer(BitConverter.GetBytes(Players[id_6].Character.Health), buffer, 5, 0);
+                    foreach (var playerInfo_5 in Players.Values)
+                    {
+                        playerInfo_5.Send(ReliableChannel, buffer, 9);
+                    }
+                }
+
+                break;
+            case ReceiveMessageType.CreateBuilding:
+                buffer[0] = (byte)SendMessageType.CreateBuilding;
+                var id_7 = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(id_7, out var playerInfo_9))
+                {
+                    var buildingID = BitConverter.ToInt32(buffer, 5);
+                    if (buildingID < NetworkResources.Buildings.Length)
+                    {
+                        if (playerInfo_9.BuildingsCounts[
+                                NetworkResources.Buildings[buildingID].BuildingID] >=
+                            playerInfo_9.BuildingsMaxCounts[
+                                NetworkResources.Buildings[buildingID].BuildingID])
+                            return;
+                        Vector2 pos = default;
+                        pos.x = BitConverter.ToSingle(buffer, 9);
+                        pos.y = BitConverter.ToSingle(buffer, 13);
+                        var rot = BitConverter.ToSingle(buffer, 17);
+                        var building = Instantiate(NetworkResources.Buildings[buildingID]);
+                        playerInfo_9.BuildingsCounts[building.BuildingID]++;
+                        building.Init(pos, rot);
+                        CopyBuffer(BitConverter.GetBytes(building.ID), buffer, 21, 0);
+                        Players[id_7].Buildings.Add(building.ID, building);
+                        foreach (var playerInfo_10 in Players.Values)
+                        {
+                            playerInfo_10.Send(ReliableChannel, buffer, 25);
+                        }
+                    }
+                }
+
+                break;
+            case ReceiveMessageType.PlayerRespawn:
+                var id_8 = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(id_8, out var playerInfo_11))
+                {
+                    playerInfo_11.Character.gameObject.SetActive(true);
+                    playerInfo_11.Character.Init(id_8, NetworkResources.SkinHealths[playerInfo_11.SkinID]);
+                    buffer[0] = (byte)SendMessageType.PlayerRespawn;
+                    CopyBuffer(BitConverter.GetBytes(Players[id_8].Character.Transform.position.x), buffer, 5, 0);
+                    CopyBuffer(BitConverter.GetBytes(Players[id_8].Character.Transform.position.y), buffer, 9, 0);
+                    foreach (var playerInfo_12 in Players.Values)
+                    {
+                        playerInfo_12.Send(ReliableChannel, buffer, 13);
+                    }
+                }
+
+                break;
+            case ReceiveMessageType.AcceptClan:
+                var id_9 = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(id_9, out var playerInfo_13))
+                {
+                    var id_9_ = BitConverter.ToInt32(buffer, 5);
+                    if (Clans.TryGetValue(id_9_, out var clan))
+                    {
+                        if (!clan.Members.Contains(playerInfo_13))
+                        {
+                            clan.Members.Add(playerInfo_13);
+                            playerInfo_13.Clan = clan;
+                            Debug.Log($"Accept Clan {{Player:{playerInfo_13.Nickname}}} {{Clan {clan.Name}}}");
+                            buffer[0] = (byte)SendMessageType.AcceptClan;
+                            foreach (var playerInfo_14 in Players.Values)
+                            {
+                                playerInfo_14.Send(ReliableChannel, buffer, 9);
+                            }
+                        }
+                    }
+                }
+
+                break;
+            case ReceiveMessageType.JoinClan:
+                var id_10 = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(id_10, out var playerInfo_15))
+                {
+                    var id_10_ = BitConverter.ToInt32(buffer, 5);
+                    if (Clans.TryGetValue(id_10_, out var clan))
+                    {
+                        Debug.Log($"Join Clan {{Player:{playerInfo_15.Nickname}}} {{Clan {Clans[id_10_].Name}}}");
+                        buffer[0] = (byte)SendMessageType.JoinClan;
+                        clan.Owner.Send(ReliableChannel, buffer, 5);
+                    }
+                }
+
+                break;
+            case ReceiveMessageType.LeaveClan:
+                var id_11 = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(id_11, out var playerInfo_16))
+                {
+                    playerInfo_16.Clan.Members.Remove(playerInfo_16);
+                    playerInfo_16.Clan = null;
+                    buffer[0] = (byte)SendMessageType.LeaveClan;
+                    foreach (var playerInfo_17 in Players.Values)
+                    {
+                        playerInfo_17.Send(ReliableChannel, buffer, 5);
+                    }
+                }
+
+                break;
+            case ReceiveMessageType.CreateClan:
+                var id_12 = BitConverter.ToInt32(buffer, 1);
+                var length = BitConverter.ToInt32(buffer, 5);
+                var clanName = Encoding.UTF8.GetString(buffer, 9, length);
+                if (Players.TryGetValue(id_12, out var playerInfo_18))
+                {
+                    var clan = new Clan(clanName, playerInfo_18);
+                    Clans.Add(clan.ID, clan);
+                    Debug.Log($"Creating Clan {{Name:{clanName}}} {{Owner {Players[id_12].Nickname}}}");
+                    buffer[0] = (byte)SendMessageType.CreateClan;
+                    CopyBuffer(BitConverter.GetBytes(clan.ID), buffer, 9 + length, 0);
+                    foreach (var playerInfo_19 in Players.Values)
+                    {
+                        playerInfo_19.Send(ReliableChannel, buffer, 13 + length);
+                    }
+                }
+
+                break;
+            case ReceiveMessageType.DestroyClan:
+                var id_13 = BitConverter.ToInt32(buffer, 1);
+                if (Clans.TryGetValue(id_13, out var clan1))
+                {
+                    Debug.Log("Destroy Clan: " + clan1.Name);
+                    buffer[0] = (byte)SendMessageType.DestroyClan;
+                    foreach (var playerInfo in Players.Values)
+                    {
+                        playerInfo.Send(ReliableChannel, buffer, 5);
+                    }
+
+                    clan1.Owner.Clan = null;
+                    for (int i = 0; i < clan1.Members.Count; i++)
+                    {
+                        clan1.Members[i].Clan = null;
+                    }
+
+                    Clans.Remove(id_13);
+                }
+
+                break;
+            case ReceiveMessageType.ChangeAbilitys:
+                buffer[0] = (byte)SendMessageType.ChangeAbilitys;
+                var id_14 = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(id_14, out var playerInfo_20))
+                {
+                    playerInfo_20.Character.Abilities = CharacterAbilities.Deserialize(buffer, 5);
+                    foreach (var playerInfo_21 in Players.Values)
+                    {
+                        playerInfo_21.Send(ReliableChannel, buffer, 5 + CharacterAbilities.DataSize);
+                    }
+                }
+                break;
+            case ReceiveMessageType.GetPing:
+                sendBuffer[0] = (byte)SendMessageType.GetPing;
+                Send(sendBuffer, 1, host, connection, ReliableChannel);
+                break;
+            default:
+                return;
+        }
+    }
+
+    public static void Send(byte[] buffer, int count, int host, int connection, int channel)
+    {
+        NetworkTransport.Send(host, connection, channel, buffer, count, out byte error);
+        switch ((NetworkError)error)
+        {
+            case NetworkError.Ok:
+                break;
+            case NetworkError.WrongConnection:
+                break;
+            default:
+                Debug.LogError(error);
+                break;
+        }
+    }
+
+
+    public static void SendMobAnimation(int id, int animation)
+    {
+        int index = 0;
+        buffer[index++] = (byte)SendMessageType.MobAnimation;
+        index = CopyBuffer(BitConverter.GetBytes(id), buffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(animation), buffer, index, 0);
+        ExecuteRequest(ReceiveMessageType.MobAnimation, 0, 0);
+    }
+
+    public static void SendPlayerDamage(int id, int damage, Vector2 pos, float knockBackForce)
+    {
+        int index = 0;
+        buffer[index++] = (byte)SendMessageType.DamagePlayer;
+        index = CopyBuffer(BitConverter.GetBytes(id), buffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(damage), buffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(pos.x), buffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(pos.y), buffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(knockBackForce), buffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(-1), buffer, index, 0);
+        ExecuteRequest(ReceiveMessageType.PlayerDamage, 0, 0);
+    }
+
+    public static void SendMobRPC(int id, int funcID, byte[] buf = null, int bufLength = 0)
+    {
+        int index = 0;
+        sendBuffer[index++] = (byte)SendMessageType.MobRPC;
+        index = CopyBuffer(BitConverter.GetBytes(id), sendBuffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(funcID), sendBuffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(bufLength), sendBuffer, index, 0);
+        if (buf != null)
+        {
+            index = CopyBuffer(buf, sendBuffer, index, 0, bufLength);
+        }
+
+        foreach (var playerInfo in Players.Values)
+        {
+            playerInfo.Send(ReliableChannel, sendBuffer, index);
+        }
+    }
+
+    public static void SendSpawnMob(World_.Mobs_.Mob mob)
+    {
+        int index = 0;
+        sendBuffer[index++] = (byte)SendMessageType.SpawnMob;
+        index = CopyBuffer(BitConverter.GetBytes(mob.ID), sendBuffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(mob.ResourceID), sendBuffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(mob.Transform.localScale.x), sendBuffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(mob.Transform.position.x), sendBuffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(mob.Transform.position.y), sendBuffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(mob.Transform.eulerAngles.z), sendBuffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(mob.Health), sendBuffer, index, 0);
+        foreach (var playerInfo in Players.Values)
+        {
+            playerInfo.Send(ReliableChannel, sendBuffer, index);
+        }
+    }
+
+    public static void SpawnMob(World_.Mobs_.Mob mobPref)
+    {
+        CoroutineManager.InvokeMethod(new Action(() =>
+        {
+            Instantiate(mobPref).Init(mob => {
+                World_.World.Mobs.Add(mob.ID, mob);
+                SendSpawnMob(mob);
+            });
+        }), mobPref.RespawnTime);
+    }
+
+    public static void SendSpawnEnvironment(World_.Environment_.Environment environment)
+    {
+        int index = 0;
+        sendBuffer[index++] = (byte)SendMessageType.SpawnEnvironment;
+        index = CopyBuffer(BitConverter.GetBytes(environment.ID), sendBuffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(environment.ResourceID), sendBuffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(environment.Transform.localScale.x), sendBuffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(environment.Transform.position.x), sendBuffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(environment.Transform.position.y), sendBuffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(environment.Transform.eulerAngles.z), sendBuffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(environment.Health), sendBuffer, index, 0);
+        foreach (var playerInfo in Players.Values)
+        {
+            playerInfo.Send(ReliableChannel, sendBuffer, index);
+        }
+    }
+    
+    public static void SpawnStatue(Statue statuePref)
+    {
+        CoroutineManager.InvokeMethod(new Action(() =>
+        {
+            Instantiate(statuePref).Init(statue =>
+            {
+                World_.World.Statues.Add(statue.ID, statue);
+                SendSpawnStatue(statue);
+            });
+        }), statuePref.RespawnTime);
+    }
+
+    public static void SendSpawnStatue(Statue statue)
+    {
+        int index = 0;
+        sendBuffer[index++] = (byte)SendMessageType.SpawnStatue;
+        index = CopyBuffer(BitConverter.GetBytes(statue.ID), sendBuffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(statue.ResourceID), sendBuffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(statue.transform.position.x), sendBuffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(statue.transform.position.y), sendBuffer, index, 0);
+        foreach (var playerInfo in Players.Values)
+        {
+            playerInfo.Send(ReliableChannel, sendBuffer, index);
+        }
+    }
+
+    public static void SendStatueChangeTarget(int statueId, int playerId)
+    {
+        int index = 0;
+        sendBuffer[index++] = (byte)SendMessageType.StatueChangeTarget;
+        index = CopyBuffer(BitConverter.GetBytes(statueId), sendBuffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(playerId), sendBuffer, index, 0);
+        foreach (var playerInfo in Players.Values)
+        {
+            playerInfo.Send(ReliableChannel, sendBuffer, index);
+        }
+    }
+
+    public static void SendDestroyStatue(int statueId)
+    {
+        int index = 0;
+        sendBuffer[index++] = (byte)SendMessageType.DestroyStatue;
+        index = CopyBuffer(BitConverter.GetBytes(statueId), sendBuffer, index, 0);
+        foreach (var playerInfo in Players.Values)
+        {
+            playerInfo.Send(ReliableChannel, sendBuffer, index);
+        }
+    }
+    
+    public static void SpawnEnvironment(World_.Environment_.Environment environment)
+    {
+        Instantiate(environment).Init(env => {
+            World_.World.Environment.Add(env.ID, env);
+            SendSpawnEnvironment(env);
+        });
+    }
+
+    public static void SendReconnect(Player player)
+    {
+        int initSize1 = 0;
+        int initSize2 = 0;
+        int initSize3 = 4;
+        foreach (var _player in Players.Values)
+        {
+            initSize1 += System.Text.Encoding.UTF8.GetBytes(_player.Nickname).Length;
+            initSize2 += 4 + 24 * _player.Buildings.Count;
+        }
+        
+        foreach (var _clan in Clans.Values)
+        {
+            initSize3 += System.Text.Encoding.UTF8.GetBytes(_clan.Name).Length +
+                         _clan.Members.Count * 4 + 16;
+        }
+
+        int totalInitSize = 17 + Players.Count * (32 + CharacterAbilities.DataSize) + initSize1 +
+                            World_.World.BufferSize + initSize2 + initSize3;
+        var index = 0;
+        sendBuffer[index++] = (byte)SendMessageType.Reconnect;
+
+        index = CopyBuffer(BitConverter.GetBytes(Players.Count), sendBuffer, index, 0);
+        foreach (var playerInfo in Players.Values)
+        {
+            byte[] nickname = Encoding.UTF8.GetBytes(playerInfo.Nickname);
+            index = CopyBuffer(BitConverter.GetBytes(playerInfo.ID), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(nickname.Length), sendBuffer, index, 0);
+            index = CopyBuffer(nickname, sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(playerInfo.Character.Health), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(playerInfo.SkinID), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(playerInfo.Rating), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(playerInfo.Character.Transform.position.x), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(playerInfo.Character.Transform.position.y), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(playerInfo.Character.ToolID), sendBuffer, index, 0);
+            index = CopyBuffer(playerInfo.Character.Abilities.Serialize(), sendBuffer, index, 0);
+
+            index = CopyBuffer(BitConverter.GetBytes(playerInfo.Buildings.Count), sendBuffer, index, 0);
+            foreach (var building in playerInfo.Buildings.Values)
+            {
+                index = CopyBuffer(BitConverter.GetBytes(building.ID), sendBuffer, index, 0);
+                index = CopyBuffer(BitConverter.GetBytes(building.ResourceID), sendBuffer, index, 0);
+                index = CopyBuffer(BitConverter.GetBytes(building.Health), sendBuffer, index, 0);
+                index = CopyBuffer(BitConverter.GetBytes(building.Transform.position.x), sendBuffer, index, 0);
+                index = CopyBuffer(BitConverter.GetBytes(building.Transform.position.y), sendBuffer, index, 0);
+                index = CopyBuffer(BitConverter.GetBytes(building.Transform.eulerAngles.z), sendBuffer, index, 0);
+            }
+        }
+
+        index = CopyBuffer(BitConverter.GetBytes(World_.World.Environment.Count), sendBuffer, index, 0);
+        foreach (var environment in World_.World.Environment.Values)
+        {
+            index = CopyBuffer(BitConverter.GetBytes(environment.ID), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(environment.ResourceID), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(environment.Transform.localScale.x), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(environment.Transform.position.x), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(environment.Transform.position.y), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(environment.Transform.eulerAngles.z), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(environment.Health), sendBuffer, index, 0);
+        }
+
+        index = CopyBuffer(BitConverter.GetBytes(World_.World.Mobs.Count), sendBuffer, index, 0);
+        foreach (var mob in World_.World.Mobs.Values)
+        {
+            index = CopyBuffer(BitConverter.GetBytes(mob.ID), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(mob.ResourceID), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(mob.Transform.localScale.x), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(mob.Transform.position.x), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(mob.Transform.position.y), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(mob.Transform.eulerAngles.z), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(mob.Health), sendBuffer, index, 0);
+        }
+        
+        index = CopyBuffer(BitConverter.GetBytes(World_.World.Statues.Count), sendBuffer, index, 0);
+        foreach (var statue in World_.World.Statues.Values)
+        {
+            index = CopyBuffer(BitConverter.GetBytes(statue.ID), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(statue.ResourceID), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(statue.transform.position.x), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(statue.transform.position.y), sendBuffer, index, 0);
+        }
+
+        index = CopyBuffer(BitConverter.GetBytes((int)(DateTime.Now - StartTime).TotalSeconds % 720), sendBuffer, index, 0);
+        index = CopyBuffer(BitConverter.GetBytes(Clans.Count), sendBuffer, index, 0);
+        foreach (var clan in Clans.Values)
+        {
+            byte[] clanNameB = Encoding.UTF8.GetBytes(clan.Name);
+            index = CopyBuffer(BitConverter.GetBytes(clan.ID), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(clanNameB.Length), sendBuffer, index, 0);
+            index = CopyBuffer(clanNameB, sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes((clan.Owner?.ID ?? -1)), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(clan.Members.Count), sendBuffer, index, 0);
+            for (int i = 0; i < clan.Members.Count; i++)
+            {
+                index = CopyBuffer(BitConverter.GetBytes(clan.Members[i].ID), sendBuffer, index, 0);
+            }
+        }
+
+        player.Send(ReliableFragmentedChannel, sendBuffer, totalInitSize);
+    }
+}
+}
