@@ -157,7 +157,7 @@ public class Server : MonoBehaviour
             toBuffer[i + index - fromStart] = fromBuffer[i];
         }
 
-        return index + fromBuffer.Length;
+        return index + fromEnd - fromStart;
     }
 
     public static void ExecuteRequest(ReceiveMessageType msgType, int host, int connection)
@@ -527,6 +527,7 @@ public class Server : MonoBehaviour
                     Instance.StopCoroutine(oldCoroutine);
                     var player = Players[oldid];
                     player.ChangeConnection(host, connection);
+                    Listeners.RemoveAll(l => l.Host == host && l.Connection == connection);
                     SendReconnect(player);
                 }
                 else

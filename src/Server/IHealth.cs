@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace Room
+{
+public interface IHealth
+{
+    int ID { get; }
+    int Health { get; }
+    Transform Transform { get; }
+}
+}

@@ -1,0 +1,71 @@
+namespace Room
+{
+public enum ReceiveMessageType : byte
+{
+    Join,
+    MovePlayer,
+    Reconnect,
+    PlayerAnimation,
+    MobAnimation,
+    PlayerTool,
+    CreateBullet,
+    NoMovePlayer,
+    EnvironmentDamage,
+    MobDamage,
+    PlayerDamage,
+    ChatMessage,
+    BuildingDamage,
+    PlayerHeal,
+    CreateBuilding,
+    PlayerRespawn,
+    AcceptClan,
+    JoinClan,
+    LeaveClan,
+    CreateClan,
+    DestroyClan,
+    ChangeAbilitys,
+    GetPing
+}
+
+public enum SendMessageType : byte
+{
+    UpdateOnlinePlayers,
+    PlayerDisconnect,
+    PlayersMove,
+    Initialize,
+    NewPlayer,
+    Disconnect,
+    Reconnect,
+    PlayerAnimation,
+    MobAnimation,
+    PlayerUse,
+    CreateBullet,
+    DamageEnvironment,
+    DamageMob,
+    DamagePlayer,
+    ChatMessage,
+    BuildingDamage,
+    PlayerHeal,
+    CreateBuilding,
+    PlayerRespawn,
+    AcceptClan,
+    JoinClan,
+    LeaveClan,
+    CreateClan,
+    DestroyClan,
+    ChangeAbilitys,
+    GetPing,
+    MobRPC,
+    SpawnMob,
+    SpawnEnvironment,
+    SpawnStatue,
+    StatueChangeTarget,
+    DestroyStatue
+}
+
+public enum DisconnectReason : byte
+{
+    TooMuchPlayers,
+    Reconnect
+}
+}

@@ -1,0 +1,10 @@
+namespace Room.World_
+{
+public enum ItemType : byte
+{
+    Wood,
+    Stone,
+    Meat,
+    Leather
+}
+}

@@ -1,0 +1,9 @@
+// Stand-in for Unity's Time, not Unity: game time, advanced by Engine.Step.
+namespace UnityEngine
+{
+public static class Time
+{
+    public static float time { get; internal set; }
+    public static float deltaTime { get; internal set; }
+}
+}
