@@ -58,8 +58,14 @@ public class Mob : MonoBehaviour
         }
 
         var toTarget = (Vector2)target.Transform.position - (Vector2)Transform.position;
-        Rigidbody.velocity = toTarget.magnitude > Reach ? toTarget.normalized * Speed : Vector2.zero;
-        if (toTarget.magnitude > Reach || Time.time < lastAttackTime + AttackInterval)
+        if (toTarget.magnitude > Reach)
+        {
+            Rigidbody.velocity = toTarget.normalized * Speed;
+            return;
+        }
+
+        Rigidbody.velocity = Vector2.zero;
+        if (Time.time < lastAttackTime + AttackInterval)
             return;
 
         lastAttackTime = Time.time;
