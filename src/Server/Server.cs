@@ -30,6 +30,7 @@ public class Server : MonoBehaviour
     public static DateTime StartTime;
     private static byte[] buffer = new byte[65535];
     private static byte[] sendBuffer = new byte[65535];
+    private static int recSize;
 
     void Start()
     {
@@ -66,7 +67,7 @@ public class Server : MonoBehaviour
         NetworkEventType type;
         do
         {
-            type = NetworkTransport.Receive(out var host, out var connection, out var channel, buffer, buffer.Length, out var recSize, out var error);
+            type = NetworkTransport.Receive(out var host, out var connection, out var channel, buffer, buffer.Length, out recSize, out var error);
             switch (type)
             {
                 case NetworkEventType.DataEvent:
@@ -125,7 +126,10 @@ public class Server : MonoBehaviour
         if (player.Clan != null)
         {
             if (player.Clan.Owner == player)
-                Clans.Remove(player.Clan.ID);
+            {
+                CopyBuffer(BitConverter.GetBytes(player.Clan.ID), buffer, 1, 0);
+                ExecuteRequest(ReceiveMessageType.DestroyClan, player.Host, player.Connection);
+            }
             else
                 player.Clan.Members.Remove(player);
         }
@@ -352,7 +356,10 @@ public class Server : MonoBehaviour
                             if (player.Clan != null)
                             {
                                 if (player.Clan.Owner == player)
-                                    Clans.Remove(player.Clan.ID);
+                                {
+                                    CopyBuffer(BitConverter.GetBytes(player.Clan.ID), buffer, 1, 0);
+                                    ExecuteRequest(ReceiveMessageType.DestroyClan, player.Host, player.Connection);
+                                }
                                 else
                                     player.Clan.Members.Remove(player);
                             }
@@ -382,6 +389,7 @@ public class Server : MonoBehaviour
                 if (Players.Count < MaxPlayerCount)
                 {
                     var nickLength = BitConverter.ToInt32(buffer, 9);
+                    if (nickLength < 0 || nickLength > recSize - 17) break;
                     var nick = Encoding.UTF8.GetString(buffer, 13, nickLength);
                     var skin = BitConverter.ToInt32(buffer, 13 + nickLength);
                     Debug.Log(nick + " joined room");
@@ -623,7 +631,7 @@ public class Server : MonoBehaviour
                     mob.Health -= damage;
                     CopyBuffer(BitConverter.GetBytes(mob.Health), buffer, 5, 0);
                     var playerIndex = BitConverter.ToInt32(buffer, 21);
-                    IHealth player = playerIndex >= 0 ? Players[playerIndex].Character : null;
+                    IHealth player = playerIndex >= 0 && Players.TryGetValue(playerIndex, out var attacker) ? attacker.Character : null;
                     int bufferSize = 25;
                     int index1 = 0;
                     if (mob.Health <= 0)
@@ -703,6 +711,7 @@ public class Server : MonoBehaviour
             {
                 buffer[0] = (byte)SendMessageType.ChatMessage;
                 var count  = BitConverter.ToInt32(buffer, 5) + 9;
+                if (count < 9 || count > recSize) break;
                 foreach (var playerInfo in Players.Values)
                 {
                     playerInfo.Send(ReliableChannel, buffer, count);
@@ -847,7 +856,7 @@ public class Server : MonoBehaviour
                 var id_11 = BitConverter.ToInt32(buffer, 1);
                 if (Players.TryGetValue(id_11, out var playerInfo_16))
                 {
-                    playerInfo_16.Clan.Members.Remove(playerInfo_16);
+                    playerInfo_16.Clan?.Members.Remove(playerInfo_16);
                     playerInfo_16.Clan = null;
                     buffer[0] = (byte)SendMessageType.LeaveClan;
                     foreach (var playerInfo_17 in Players.Values)
@@ -860,6 +869,7 @@ public class Server : MonoBehaviour
             case ReceiveMessageType.CreateClan:
                 var id_12 = BitConverter.ToInt32(buffer, 1);
                 var length = BitConverter.ToInt32(buffer, 5);
+                if (length < 0 || length > recSize - 9) break;
                 var clanName = Encoding.UTF8.GetString(buffer, 9, length);
                 if (Players.TryGetValue(id_12, out var playerInfo_18))
                 {
@@ -877,7 +887,7 @@ public class Server : MonoBehaviour
                 break;
             case ReceiveMessageType.DestroyClan:
                 var id_13 = BitConverter.ToInt32(buffer, 1);
-                if (Clans.TryGetValue(id_13, out var clan1))
+                if (Clans.TryGetValue(id_13, out var clan1) && clan1.Owner.Host == host && clan1.Owner.Connection == connection)
                 {
                     Debug.Log("Destroy Clan: " + clan1.Name);
                     buffer[0] = (byte)SendMessageType.DestroyClan;

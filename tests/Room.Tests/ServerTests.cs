@@ -21,6 +21,9 @@ public class ServerTests
     {
         using var first = new Client();
         using var second = new Client();
+        first.Send(ReceiveMessageType.GetPing, new byte[100]);
+        first.Send(ReceiveMessageType.Join, 0L, 40, 0);
+        Assert.Null(first.Get(SendMessageType.Initialize, null, 10));
         var world = new Snapshot(first.Join());
         Assert.NotEmpty(world.Environment);
         Assert.NotEmpty(world.Mobs);
@@ -84,6 +87,8 @@ public class ServerTests
         stayer.Join();
         var leaver = new Client();
         leaver.Join();
+        leaver.Send(ReceiveMessageType.CreateClan, leaver.ID, "Gone");
+        var clanID = BitConverter.ToInt32(stayer.Get(SendMessageType.CreateClan, leaver.ID), 13);
         leaver.Dispose();
         Client.Pass(59);
         Assert.Null(stayer.Get(SendMessageType.PlayerDisconnect, leaver.ID, 10));
@@ -93,6 +98,7 @@ public class ServerTests
         back.Dispose();
         Client.Pass(61);
         Assert.NotNull(stayer.Get(SendMessageType.PlayerDisconnect, leaver.ID));
+        Assert.NotNull(stayer.Get(SendMessageType.DestroyClan, clanID));
         using var late = new Client();
         late.Send(ReceiveMessageType.Reconnect, leaver.ID);
         Assert.Equal(Client.Message(SendMessageType.Disconnect, DisconnectReason.Reconnect),
@@ -121,6 +127,9 @@ public class ServerTests
                 Assert.Equal(sent[1..], client.Get(type, BitConverter.ToInt32(sent, 1))[1..]);
             }
         }
+
+        sender.Send(ReceiveMessageType.ChatMessage, sender.ID, 50, new byte[2]);
+        Assert.Null(other.Get(SendMessageType.ChatMessage, sender.ID, 10));
     }
 
     [Fact]
@@ -154,6 +163,8 @@ public class ServerTests
         var struck = client.Get(SendMessageType.DamagePlayer, client.ID);
         Assert.Equal(NetworkResources.SkinHealths[0] - kind.Damage, BitConverter.ToInt32(struck, 5));
         Assert.Equal(-1, BitConverter.ToInt32(struck, 21));
+        client.Send(ReceiveMessageType.MobDamage, mob.ID, 1, mob.X, mob.Y, 0f, 99999);
+        Assert.Equal(mob.Health - 2, BitConverter.ToInt32(client.Get(SendMessageType.DamageMob, mob.ID), 5));
         client.Send(ReceiveMessageType.MobDamage, mob.ID, mob.Health, mob.X, mob.Y, 0f, client.ID);
         var killed = client.Get(SendMessageType.DamageMob, mob.ID);
         Assert.Equal(29 + 5 * kind.Loot.Length, killed.Length);
@@ -217,6 +228,8 @@ public class ServerTests
         member.Join();
         owner.Send(ReceiveMessageType.CreateClan, owner.ID, "Wolves");
         var clanID = BitConverter.ToInt32(member.Get(SendMessageType.CreateClan, owner.ID), 15);
+        owner.Send(ReceiveMessageType.CreateClan, owner.ID, 100, new byte[4]);
+        Assert.Null(member.Get(SendMessageType.CreateClan, owner.ID, 10));
         member.Send(ReceiveMessageType.JoinClan, member.ID, clanID);
         Assert.Equal(5, owner.Get(SendMessageType.JoinClan, member.ID).Length);
         Assert.Null(member.Get(SendMessageType.JoinClan, member.ID, 10));
@@ -226,8 +239,12 @@ public class ServerTests
         Assert.Equal(("Wolves", owner.ID, member.ID), (clan.Name, clan.Owner, clan.Members.Single()));
         member.Send(ReceiveMessageType.LeaveClan, member.ID);
         Assert.NotNull(owner.Get(SendMessageType.LeaveClan, member.ID));
+        member.Send(ReceiveMessageType.DestroyClan, clanID);
+        Assert.Null(witness.Get(SendMessageType.DestroyClan, clanID, 10));
         owner.Send(ReceiveMessageType.DestroyClan, clanID);
         Assert.NotNull(witness.Get(SendMessageType.DestroyClan, clanID));
+        owner.Send(ReceiveMessageType.LeaveClan, owner.ID);
+        Assert.NotNull(witness.Get(SendMessageType.LeaveClan, owner.ID));
     }
 
     [Fact]
