@@ -170,8 +170,8 @@ public class Server : MonoBehaviour
         {
             case ReceiveMessageType.MovePlayer:
             {
-                var id_0 = BitConverter.ToInt32(buffer, 1);
-                if (Players.TryGetValue(id_0, out var playerInfo))
+                var playerId = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(playerId, out var playerInfo))
                 {
                     playerInfo.Character.Transform.position = new Vector2(BitConverter.ToSingle(buffer, 5),
                         BitConverter.ToSingle(buffer, 9));
@@ -180,7 +180,7 @@ public class Server : MonoBehaviour
                     playerInfo.Character.Transform.eulerAngles = new Vector3(0, 0, BitConverter.ToSingle(buffer, 13));
                     playerInfo.HasConnection = true;
                     playerInfo.MovesCount++;
-                    playerInfo.AllPing += (DateTime.Now - Players[id_0].lastMoveTime).Milliseconds;
+                    playerInfo.AllPing += (DateTime.Now - Players[playerId].lastMoveTime).Milliseconds;
                     playerInfo.lastMoveTime = DateTime.Now;
 
                     var playerPosX = playerInfo.Character.Transform.position.x;
@@ -220,8 +220,8 @@ public class Server : MonoBehaviour
 
                     CopyBuffer(BitConverter.GetBytes(count), sendBuffer, 1, 0);
 
-                    int ind2 = bufferInd;
-                    int count2 = 0;
+                    int mobCountIndex = bufferInd;
+                    int mobCount = 0;
                     bufferInd += 4;
                     foreach (var mob in World_.World.Mobs.Values)
                     {
@@ -229,7 +229,7 @@ public class Server : MonoBehaviour
                         var deltaPosY = mob.Transform.position.y - playerPosY;
                         if (deltaPosX * deltaPosX + deltaPosY * deltaPosY < 30 * 30)
                         {
-                            count2++;
+                            mobCount++;
                             bufferInd = CopyBuffer(BitConverter.GetBytes(mob.ID), sendBuffer, bufferInd, 0);
                             bufferInd = CopyBuffer(BitConverter.GetBytes(mob.Transform.position.x),
                                 sendBuffer, bufferInd, 0);
@@ -245,19 +245,19 @@ public class Server : MonoBehaviour
                     }
 
 
-                    CopyBuffer(BitConverter.GetBytes(count2), sendBuffer, ind2, 0);
-                    if (count + count2 > 0)
+                    CopyBuffer(BitConverter.GetBytes(mobCount), sendBuffer, mobCountIndex, 0);
+                    if (count + mobCount > 0)
                         playerInfo.Send(UnReliableFragmentedChannel, sendBuffer, bufferInd);
                 }
 
                 break;
             }
             case ReceiveMessageType.NoMovePlayer:
-                var id_ = BitConverter.ToInt32(buffer, 1);
-                if (Players.TryGetValue(id_, out var _playerInfo))
+                var idlePlayerId = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(idlePlayerId, out var idlePlayer))
                 {
-                    var playerPosX = _playerInfo.Character.Transform.position.x;
-                    var playerPosY = _playerInfo.Character.Transform.position.y;
+                    var playerPosX = idlePlayer.Character.Transform.position.x;
+                    var playerPosY = idlePlayer.Character.Transform.position.y;
 
 
                     var bufferInd = 0;
@@ -266,7 +266,7 @@ public class Server : MonoBehaviour
                     bufferInd = 5;
                     foreach (var otherPlayer in Players.Values)
                     {
-                        if (otherPlayer == _playerInfo)
+                        if (otherPlayer == idlePlayer)
                             continue;
                         var deltaPosX = otherPlayer.Character.Transform.position.x - playerPosX;
                         var deltaPosY = otherPlayer.Character.Transform.position.y - playerPosY;
@@ -294,8 +294,8 @@ public class Server : MonoBehaviour
 
                     CopyBuffer(BitConverter.GetBytes(count), sendBuffer, 1, 0);
 
-                    int ind2 = bufferInd;
-                    int count2 = 0;
+                    int mobCountIndex = bufferInd;
+                    int mobCount = 0;
                     bufferInd += 4;
                     foreach (var mob in World_.World.Mobs.Values)
                     {
@@ -303,7 +303,7 @@ public class Server : MonoBehaviour
                         var deltaPosY = mob.Transform.position.y - playerPosY;
                         if (deltaPosX * deltaPosX + deltaPosY * deltaPosY < 30 * 30)
                         {
-                            count2++;
+                            mobCount++;
                             bufferInd = CopyBuffer(BitConverter.GetBytes(mob.ID), sendBuffer, bufferInd, 0);
                             bufferInd = CopyBuffer(BitConverter.GetBytes(mob.Transform.position.x),
                                 sendBuffer, bufferInd, 0);
@@ -319,10 +319,10 @@ public class Server : MonoBehaviour
                     }
 
 
-                    CopyBuffer(BitConverter.GetBytes(count2), sendBuffer, ind2, 0);
+                    CopyBuffer(BitConverter.GetBytes(mobCount), sendBuffer, mobCountIndex, 0);
 
-                    if (count + count2 > 0)
-                        _playerInfo.Send(UnReliableFragmentedChannel, sendBuffer, bufferInd);
+                    if (count + mobCount > 0)
+                        idlePlayer.Send(UnReliableFragmentedChannel, sendBuffer, bufferInd);
                 }
 
                 break;
@@ -337,13 +337,13 @@ public class Server : MonoBehaviour
                 }
 
                 var id = BitConverter.ToInt64(buffer, 1);
-                Action a = null;
+                Action removeOldPlayer = null;
                 foreach (var player in Players.Values)
                 {
                     if (player.AccountID == id ||
                         (player.Host == host && player.Connection == connection))
                     {
-                        a = () =>
+                        removeOldPlayer = () =>
                         {
                             if (DisconnectCrorutines.TryGetValue(player.ID, out var _coroutine))
                             {
@@ -384,7 +384,7 @@ public class Server : MonoBehaviour
                     }
                 }
 
-                a?.Invoke();
+                removeOldPlayer?.Invoke();
 
                 if (Players.Count < MaxPlayerCount)
                 {
@@ -394,38 +394,38 @@ public class Server : MonoBehaviour
                     var skin = BitConverter.ToInt32(buffer, 13 + nickLength);
                     Debug.Log(nick + " joined room");
                     var player = new Player(connection, host, id, nick, skin);
-                    int initSize1 = 0;
-                    int initSize2 = 0;
+                    int nicknamesSize = 0;
+                    int buildingsSize = 0;
                     foreach (var _player in Players.Values)
                     {
-                        initSize1 += System.Text.Encoding.UTF8.GetBytes(_player.Nickname).Length;
-                        initSize2 += 4 + 24 * _player.Buildings.Count;
+                        nicknamesSize += System.Text.Encoding.UTF8.GetBytes(_player.Nickname).Length;
+                        buildingsSize += 4 + 24 * _player.Buildings.Count;
                     }
-                    int initSize3 = 4;
+                    int clansSize = 4;
 
                     foreach (var _clan in Clans.Values)
                     {
-                        initSize3 += System.Text.Encoding.UTF8.GetBytes(_clan.Name).Length +
+                        clansSize += System.Text.Encoding.UTF8.GetBytes(_clan.Name).Length +
                                      _clan.Members.Count * 4 + 16;
                     }
-                    int totalInitSize = 29 + Players.Count * (40 + CharacterAbilities.DataSize) + initSize1 +
-                                        World_.World.BufferSize + initSize2 + initSize3;
+                    int totalInitSize = 29 + Players.Count * (40 + CharacterAbilities.DataSize) + nicknamesSize +
+                                        World_.World.BufferSize + buildingsSize + clansSize;
                     var index = 0;
                     sendBuffer[index++] = (byte)SendMessageType.Initialize;
 
                     index = CopyBuffer(BitConverter.GetBytes(player.ID), sendBuffer, index, 0);
                     index = CopyBuffer(BitConverter.GetBytes(Players.Count), sendBuffer, index, 0);
                     var _playerName = Encoding.UTF8.GetBytes(nick);
-                    var sentR = new byte[_playerName.Length + 29];
-                    int index_ = 0;
-                    sentR[index_++] = (byte)SendMessageType.NewPlayer;
-                    index_ = CopyBuffer(BitConverter.GetBytes(player.ID), sentR, index_, 0);
-                    index_ = CopyBuffer(BitConverter.GetBytes(player.AccountID), sentR, index_, 0);
-                    index_ = CopyBuffer(BitConverter.GetBytes(_playerName.Length), sentR, index_, 0);
-                    index_ = CopyBuffer(_playerName, sentR, index_, 0);
-                    index_ = CopyBuffer(BitConverter.GetBytes(skin), sentR, index_, 0);
-                    index_ = CopyBuffer(BitConverter.GetBytes(player.Character.Transform.position.x), sentR, index_, 0);
-                    index_ = CopyBuffer(BitConverter.GetBytes(player.Character.Transform.position.y), sentR, index_, 0);
+                    var newPlayerMessage = new byte[_playerName.Length + 29];
+                    int newPlayerIndex = 0;
+                    newPlayerMessage[newPlayerIndex++] = (byte)SendMessageType.NewPlayer;
+                    newPlayerIndex = CopyBuffer(BitConverter.GetBytes(player.ID), newPlayerMessage, newPlayerIndex, 0);
+                    newPlayerIndex = CopyBuffer(BitConverter.GetBytes(player.AccountID), newPlayerMessage, newPlayerIndex, 0);
+                    newPlayerIndex = CopyBuffer(BitConverter.GetBytes(_playerName.Length), newPlayerMessage, newPlayerIndex, 0);
+                    newPlayerIndex = CopyBuffer(_playerName, newPlayerMessage, newPlayerIndex, 0);
+                    newPlayerIndex = CopyBuffer(BitConverter.GetBytes(skin), newPlayerMessage, newPlayerIndex, 0);
+                    newPlayerIndex = CopyBuffer(BitConverter.GetBytes(player.Character.Transform.position.x), newPlayerMessage, newPlayerIndex, 0);
+                    newPlayerIndex = CopyBuffer(BitConverter.GetBytes(player.Character.Transform.position.y), newPlayerMessage, newPlayerIndex, 0);
                     foreach (var playerInfo in Players.Values)
                     {
                         byte[] nickname = Encoding.UTF8.GetBytes(playerInfo.Nickname);
@@ -451,7 +451,7 @@ public class Server : MonoBehaviour
                             index = CopyBuffer(BitConverter.GetBytes(building.Transform.position.y), sendBuffer, index, 0);
                             index = CopyBuffer(BitConverter.GetBytes(building.Transform.eulerAngles.z), sendBuffer, index, 0);
                         }
-                        playerInfo.Send(ReliableChannel, sentR, sentR.Length);
+                        playerInfo.Send(ReliableChannel, newPlayerMessage, newPlayerMessage.Length);
                     }
 
                     index = CopyBuffer(BitConverter.GetBytes(player.Character.Transform.position.x), sendBuffer, index, 0);
@@ -566,11 +566,11 @@ public class Server : MonoBehaviour
                 break;
             case ReceiveMessageType.PlayerTool:
                 buffer[0] = (byte)SendMessageType.PlayerUse;
-                var id_1 = BitConverter.ToInt32(buffer, 1);
-                if (Players.TryGetValue(id_1, out var playerInfo3))
+                var userId = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(userId, out var user))
                 {
                     var toolID = BitConverter.ToInt32(buffer, 5);
-                    playerInfo3.Character.ToolID = toolID;
+                    user.Character.ToolID = toolID;
                     foreach (var playerInfo in Players.Values)
                     {
                         playerInfo.Send(ReliableChannel, buffer, 9);
@@ -588,8 +588,8 @@ public class Server : MonoBehaviour
                 break;
             case ReceiveMessageType.EnvironmentDamage:
             {
-                var id_2 = BitConverter.ToInt32(buffer, 1);
-                if (World_.World.Environment.TryGetValue(id_2, out var environment))
+                var environmentId = BitConverter.ToInt32(buffer, 1);
+                if (World_.World.Environment.TryGetValue(environmentId, out var environment))
                 {
                     var damage = BitConverter.ToInt32(buffer, 5);
                     environment.Health -= damage;
@@ -597,7 +597,7 @@ public class Server : MonoBehaviour
                     int bufferSize = 21;
                     if (environment.Health <= 0)
                     {
-                        Debug.Log($"Environment Destroy {{ID:{id_2}}}");
+                        Debug.Log($"Environment Destroy {{ID:{environmentId}}}");
                         bufferSize = 21 + (environment.Loot.Length * 5) + 4;
                         CopyBuffer(BitConverter.GetBytes(environment.Loot.Length), buffer, 21);
                         int _index = 25;
@@ -607,7 +607,7 @@ public class Server : MonoBehaviour
                             _index = CopyBuffer(BitConverter.GetBytes(environment.Loot[i].Count), buffer, _index, 0);
                         }
 
-                        World_.World.Environment.Remove(id_2);
+                        World_.World.Environment.Remove(environmentId);
                         SpawnEnvironment(NetworkResources.Environment[environment.ResourceID]);
 
                         Destroy(environment.gameObject);
@@ -624,8 +624,8 @@ public class Server : MonoBehaviour
             }
             case ReceiveMessageType.MobDamage:
             {
-                var id_3 = BitConverter.ToInt32(buffer, 1);
-                if (World_.World.Mobs.TryGetValue(id_3, out var mob))
+                var mobId = BitConverter.ToInt32(buffer, 1);
+                if (World_.World.Mobs.TryGetValue(mobId, out var mob))
                 {
                     var damage = BitConverter.ToInt32(buffer, 5);
                     mob.Health -= damage;
@@ -636,7 +636,7 @@ public class Server : MonoBehaviour
                     int index1 = 0;
                     if (mob.Health <= 0)
                     {
-                        Debug.Log($"Mob Destroy {{ID:{id_3}}}");
+                        Debug.Log($"Mob Destroy {{ID:{mobId}}}");
                         bufferSize = 25 + (mob.Loot.Length * 5) + 4;
                         CopyBuffer(BitConverter.GetBytes(mob.Loot.Length), buffer, 25);
                         index1 = 29;
@@ -646,7 +646,7 @@ public class Server : MonoBehaviour
                             index1 = CopyBuffer(BitConverter.GetBytes(mob.Loot[i].Count), buffer, index1, 0);
                         }
 
-                        World_.World.Mobs.Remove(id_3);
+                        World_.World.Mobs.Remove(mobId);
 
                         Destroy(mob.gameObject);
 
@@ -679,28 +679,28 @@ public class Server : MonoBehaviour
             case ReceiveMessageType.PlayerDamage:
             {
                 buffer[0] = (byte)SendMessageType.DamagePlayer;
-                var id_5 = BitConverter.ToInt32(buffer, 1);
-                if (Players.TryGetValue(id_5, out var playerInfo_5))
+                var victimId = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(victimId, out var victim))
                 {
-                    if (playerInfo_5.Character.Health > 0)
+                    if (victim.Character.Health > 0)
                     {
                         var damage = BitConverter.ToInt32(buffer, 5);
-                        playerInfo_5.Character.Health -= damage;
-                        if (playerInfo_5.Character.Health <= 0)
+                        victim.Character.Health -= damage;
+                        if (victim.Character.Health <= 0)
                         {
-                            playerInfo_5.Character.gameObject.SetActive(false);
-                            playerInfo_5.Rating = 0;
-                            var idd = BitConverter.ToInt32(buffer, 21);
-                            if (idd >= 0 && Players.TryGetValue(idd, out var playerInfo_6))
+                            victim.Character.gameObject.SetActive(false);
+                            victim.Rating = 0;
+                            var killerId = BitConverter.ToInt32(buffer, 21);
+                            if (killerId >= 0 && Players.TryGetValue(killerId, out var killer))
                             {
-                                playerInfo_6.Rating++;
+                                killer.Rating++;
                             }
                         }
 
-                        CopyBuffer(BitConverter.GetBytes(playerInfo_5.Character.Health), buffer, 5, 0);
-                        foreach (var playerInfo_7 in Players.Values)
+                        CopyBuffer(BitConverter.GetBytes(victim.Character.Health), buffer, 5, 0);
+                        foreach (var playerInfo in Players.Values)
                         {
-                            playerInfo_7.Send(ReliableChannel, buffer, 25);
+                            playerInfo.Send(ReliableChannel, buffer, 25);
                         }
                     }
                 }
@@ -720,12 +720,12 @@ public class Server : MonoBehaviour
                 break;
             }
             case ReceiveMessageType.BuildingDamage:
-                var id_4 = BitConverter.ToInt32(buffer, 1);
-                if (Players.TryGetValue(id_4, out var playerInfo_2))
+                var ownerId = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(ownerId, out var owner))
                 {
-                    var id_0_0 = BitConverter.ToInt32(buffer, 5);
+                    var buildingId = BitConverter.ToInt32(buffer, 5);
                     var damage = BitConverter.ToInt32(buffer, 9);
-                    if (playerInfo_2.Buildings.TryGetValue(id_0_0, out var building))
+                    if (owner.Buildings.TryGetValue(buildingId, out var building))
                     {
                         building.Health -= damage;
                         CopyBuffer(BitConverter.GetBytes(building.Health), buffer, 9, 0);
@@ -741,15 +741,15 @@ public class Server : MonoBehaviour
                                 _index = CopyBuffer(BitConverter.GetBytes(building.Loot[i].Count), buffer, _index, 0);
                             }
 
-                            playerInfo_2.Buildings.Remove(id_0_0);
-                            playerInfo_2.BuildingsCounts[building.BuildingID]--;
+                            owner.Buildings.Remove(buildingId);
+                            owner.BuildingsCounts[building.BuildingID]--;
                             Destroy(building.gameObject);
                         }
 
                         buffer[0] = (byte)SendMessageType.BuildingDamage;
-                        foreach (var playerInfo_3 in Players.Values)
+                        foreach (var playerInfo in Players.Values)
                         {
-                            playerInfo_3.Send(ReliableChannel, buffer, bufferSize);
+                            playerInfo.Send(ReliableChannel, buffer, bufferSize);
                         }
                     }
                 }
@@ -757,30 +757,30 @@ public class Server : MonoBehaviour
                 break;
             case ReceiveMessageType.PlayerHeal:
                 buffer[0] = (byte)SendMessageType.PlayerHeal;
-                var id_6 = BitConverter.ToInt32(buffer, 1);
-                if (Players.TryGetValue(id_6, out var playerInfo_8))
+                var healedId = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(healedId, out var healed))
                 {
                     var healAmount = BitConverter.ToInt32(buffer, 5);
-                    playerInfo_8.Character.Health += healAmount;
-                    CopyBuffer(BitConverter.GetBytes(Players[id_6].Character.Health), buffer, 5, 0);
-                    foreach (var playerInfo_5 in Players.Values)
+                    healed.Character.Health += healAmount;
+                    CopyBuffer(BitConverter.GetBytes(Players[healedId].Character.Health), buffer, 5, 0);
+                    foreach (var playerInfo in Players.Values)
                     {
-                        playerInfo_5.Send(ReliableChannel, buffer, 9);
+                        playerInfo.Send(ReliableChannel, buffer, 9);
                     }
                 }
 
                 break;
             case ReceiveMessageType.CreateBuilding:
                 buffer[0] = (byte)SendMessageType.CreateBuilding;
-                var id_7 = BitConverter.ToInt32(buffer, 1);
-                if (Players.TryGetValue(id_7, out var playerInfo_9))
+                var builderId = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(builderId, out var builder))
                 {
                     var buildingID = BitConverter.ToInt32(buffer, 5);
                     if (buildingID < NetworkResources.Buildings.Length)
                     {
-                        if (playerInfo_9.BuildingsCounts[
+                        if (builder.BuildingsCounts[
                                 NetworkResources.Buildings[buildingID].BuildingID] >=
-                            playerInfo_9.BuildingsMaxCounts[
+                            builder.BuildingsMaxCounts[
                                 NetworkResources.Buildings[buildingID].BuildingID])
                             return;
                         Vector2 pos = default;
@@ -788,50 +788,50 @@ public class Server : MonoBehaviour
                         pos.y = BitConverter.ToSingle(buffer, 13);
                         var rot = BitConverter.ToSingle(buffer, 17);
                         var building = Instantiate(NetworkResources.Buildings[buildingID]);
-                        playerInfo_9.BuildingsCounts[building.BuildingID]++;
+                        builder.BuildingsCounts[building.BuildingID]++;
                         building.Init(pos, rot);
                         CopyBuffer(BitConverter.GetBytes(building.ID), buffer, 21, 0);
-                        Players[id_7].Buildings.Add(building.ID, building);
-                        foreach (var playerInfo_10 in Players.Values)
+                        Players[builderId].Buildings.Add(building.ID, building);
+                        foreach (var playerInfo in Players.Values)
                         {
-                            playerInfo_10.Send(ReliableChannel, buffer, 25);
+                            playerInfo.Send(ReliableChannel, buffer, 25);
                         }
                     }
                 }
 
                 break;
             case ReceiveMessageType.PlayerRespawn:
-                var id_8 = BitConverter.ToInt32(buffer, 1);
-                if (Players.TryGetValue(id_8, out var playerInfo_11))
+                var respawnedId = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(respawnedId, out var respawned))
                 {
-                    playerInfo_11.Character.gameObject.SetActive(true);
-                    playerInfo_11.Character.Init(id_8, NetworkResources.SkinHealths[playerInfo_11.SkinID]);
+                    respawned.Character.gameObject.SetActive(true);
+                    respawned.Character.Init(respawnedId, NetworkResources.SkinHealths[respawned.SkinID]);
                     buffer[0] = (byte)SendMessageType.PlayerRespawn;
-                    CopyBuffer(BitConverter.GetBytes(Players[id_8].Character.Transform.position.x), buffer, 5, 0);
-                    CopyBuffer(BitConverter.GetBytes(Players[id_8].Character.Transform.position.y), buffer, 9, 0);
-                    foreach (var playerInfo_12 in Players.Values)
+                    CopyBuffer(BitConverter.GetBytes(Players[respawnedId].Character.Transform.position.x), buffer, 5, 0);
+                    CopyBuffer(BitConverter.GetBytes(Players[respawnedId].Character.Transform.position.y), buffer, 9, 0);
+                    foreach (var playerInfo in Players.Values)
                     {
-                        playerInfo_12.Send(ReliableChannel, buffer, 13);
+                        playerInfo.Send(ReliableChannel, buffer, 13);
                     }
                 }
 
                 break;
             case ReceiveMessageType.AcceptClan:
-                var id_9 = BitConverter.ToInt32(buffer, 1);
-                if (Players.TryGetValue(id_9, out var playerInfo_13))
+                var acceptedId = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(acceptedId, out var accepted))
                 {
-                    var id_9_ = BitConverter.ToInt32(buffer, 5);
-                    if (Clans.TryGetValue(id_9_, out var clan))
+                    var clanId = BitConverter.ToInt32(buffer, 5);
+                    if (Clans.TryGetValue(clanId, out var clan))
                     {
-                        if (!clan.Members.Contains(playerInfo_13))
+                        if (!clan.Members.Contains(accepted))
                         {
-                            clan.Members.Add(playerInfo_13);
-                            playerInfo_13.Clan = clan;
-                            Debug.Log($"Accept Clan {{Player:{playerInfo_13.Nickname}}} {{Clan {clan.Name}}}");
+                            clan.Members.Add(accepted);
+                            accepted.Clan = clan;
+                            Debug.Log($"Accept Clan {{Player:{accepted.Nickname}}} {{Clan {clan.Name}}}");
                             buffer[0] = (byte)SendMessageType.AcceptClan;
-                            foreach (var playerInfo_14 in Players.Values)
+                            foreach (var playerInfo in Players.Values)
                             {
-                                playerInfo_14.Send(ReliableChannel, buffer, 9);
+                                playerInfo.Send(ReliableChannel, buffer, 9);
                             }
                         }
                     }
@@ -839,13 +839,13 @@ public class Server : MonoBehaviour
 
                 break;
             case ReceiveMessageType.JoinClan:
-                var id_10 = BitConverter.ToInt32(buffer, 1);
-                if (Players.TryGetValue(id_10, out var playerInfo_15))
+                var applicantId = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(applicantId, out var applicant))
                 {
-                    var id_10_ = BitConverter.ToInt32(buffer, 5);
-                    if (Clans.TryGetValue(id_10_, out var clan))
+                    var clanId = BitConverter.ToInt32(buffer, 5);
+                    if (Clans.TryGetValue(clanId, out var clan))
                     {
-                        Debug.Log($"Join Clan {{Player:{playerInfo_15.Nickname}}} {{Clan {Clans[id_10_].Name}}}");
+                        Debug.Log($"Join Clan {{Player:{applicant.Nickname}}} {{Clan {Clans[clanId].Name}}}");
                         buffer[0] = (byte)SendMessageType.JoinClan;
                         clan.Owner.Send(ReliableChannel, buffer, 5);
                     }
@@ -853,68 +853,68 @@ public class Server : MonoBehaviour
 
                 break;
             case ReceiveMessageType.LeaveClan:
-                var id_11 = BitConverter.ToInt32(buffer, 1);
-                if (Players.TryGetValue(id_11, out var playerInfo_16))
+                var leaverId = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(leaverId, out var leaver))
                 {
-                    playerInfo_16.Clan?.Members.Remove(playerInfo_16);
-                    playerInfo_16.Clan = null;
+                    leaver.Clan?.Members.Remove(leaver);
+                    leaver.Clan = null;
                     buffer[0] = (byte)SendMessageType.LeaveClan;
-                    foreach (var playerInfo_17 in Players.Values)
+                    foreach (var playerInfo in Players.Values)
                     {
-                        playerInfo_17.Send(ReliableChannel, buffer, 5);
+                        playerInfo.Send(ReliableChannel, buffer, 5);
                     }
                 }
 
                 break;
             case ReceiveMessageType.CreateClan:
-                var id_12 = BitConverter.ToInt32(buffer, 1);
+                var founderId = BitConverter.ToInt32(buffer, 1);
                 var length = BitConverter.ToInt32(buffer, 5);
                 if (length < 0 || length > recSize - 9) break;
                 var clanName = Encoding.UTF8.GetString(buffer, 9, length);
-                if (Players.TryGetValue(id_12, out var playerInfo_18))
+                if (Players.TryGetValue(founderId, out var founder))
                 {
-                    var clan = new Clan(clanName, playerInfo_18);
+                    var clan = new Clan(clanName, founder);
                     Clans.Add(clan.ID, clan);
-                    Debug.Log($"Creating Clan {{Name:{clanName}}} {{Owner {Players[id_12].Nickname}}}");
+                    Debug.Log($"Creating Clan {{Name:{clanName}}} {{Owner {Players[founderId].Nickname}}}");
                     buffer[0] = (byte)SendMessageType.CreateClan;
                     CopyBuffer(BitConverter.GetBytes(clan.ID), buffer, 9 + length, 0);
-                    foreach (var playerInfo_19 in Players.Values)
+                    foreach (var playerInfo in Players.Values)
                     {
-                        playerInfo_19.Send(ReliableChannel, buffer, 13 + length);
+                        playerInfo.Send(ReliableChannel, buffer, 13 + length);
                     }
                 }
 
                 break;
             case ReceiveMessageType.DestroyClan:
-                var id_13 = BitConverter.ToInt32(buffer, 1);
-                if (Clans.TryGetValue(id_13, out var clan1) && clan1.Owner.Host == host && clan1.Owner.Connection == connection)
+                var destroyedClanId = BitConverter.ToInt32(buffer, 1);
+                if (Clans.TryGetValue(destroyedClanId, out var destroyedClan) && destroyedClan.Owner.Host == host && destroyedClan.Owner.Connection == connection)
                 {
-                    Debug.Log("Destroy Clan: " + clan1.Name);
+                    Debug.Log("Destroy Clan: " + destroyedClan.Name);
                     buffer[0] = (byte)SendMessageType.DestroyClan;
                     foreach (var playerInfo in Players.Values)
                     {
                         playerInfo.Send(ReliableChannel, buffer, 5);
                     }
 
-                    clan1.Owner.Clan = null;
-                    for (int i = 0; i < clan1.Members.Count; i++)
+                    destroyedClan.Owner.Clan = null;
+                    for (int i = 0; i < destroyedClan.Members.Count; i++)
                     {
-                        clan1.Members[i].Clan = null;
+                        destroyedClan.Members[i].Clan = null;
                     }
 
-                    Clans.Remove(id_13);
+                    Clans.Remove(destroyedClanId);
                 }
 
                 break;
             case ReceiveMessageType.ChangeAbilitys:
                 buffer[0] = (byte)SendMessageType.ChangeAbilitys;
-                var id_14 = BitConverter.ToInt32(buffer, 1);
-                if (Players.TryGetValue(id_14, out var playerInfo_20))
+                var learnerId = BitConverter.ToInt32(buffer, 1);
+                if (Players.TryGetValue(learnerId, out var learner))
                 {
-                    playerInfo_20.Character.Abilities = CharacterAbilities.Deserialize(buffer, 5);
-                    foreach (var playerInfo_21 in Players.Values)
+                    learner.Character.Abilities = CharacterAbilities.Deserialize(buffer, 5);
+                    foreach (var playerInfo in Players.Values)
                     {
-                        playerInfo_21.Send(ReliableChannel, buffer, 5 + CharacterAbilities.DataSize);
+                        playerInfo.Send(ReliableChannel, buffer, 5 + CharacterAbilities.DataSize);
                     }
                 }
                 break;
@@ -1087,23 +1087,23 @@ public class Server : MonoBehaviour
 
     public static void SendReconnect(Player player)
     {
-        int initSize1 = 0;
-        int initSize2 = 0;
-        int initSize3 = 4;
+        int nicknamesSize = 0;
+        int buildingsSize = 0;
+        int clansSize = 4;
         foreach (var _player in Players.Values)
         {
-            initSize1 += System.Text.Encoding.UTF8.GetBytes(_player.Nickname).Length;
-            initSize2 += 4 + 24 * _player.Buildings.Count;
+            nicknamesSize += System.Text.Encoding.UTF8.GetBytes(_player.Nickname).Length;
+            buildingsSize += 4 + 24 * _player.Buildings.Count;
         }
         
         foreach (var _clan in Clans.Values)
         {
-            initSize3 += System.Text.Encoding.UTF8.GetBytes(_clan.Name).Length +
+            clansSize += System.Text.Encoding.UTF8.GetBytes(_clan.Name).Length +
                          _clan.Members.Count * 4 + 16;
         }
 
-        int totalInitSize = 17 + Players.Count * (32 + CharacterAbilities.DataSize) + initSize1 +
-                            World_.World.BufferSize + initSize2 + initSize3;
+        int totalInitSize = 17 + Players.Count * (32 + CharacterAbilities.DataSize) + nicknamesSize +
+                            World_.World.BufferSize + buildingsSize + clansSize;
         var index = 0;
         sendBuffer[index++] = (byte)SendMessageType.Reconnect;
 
