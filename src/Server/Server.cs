@@ -398,14 +398,14 @@ public class Server : MonoBehaviour
                     int buildingsSize = 0;
                     foreach (var _player in Players.Values)
                     {
-                        nicknamesSize += System.Text.Encoding.UTF8.GetBytes(_player.Nickname).Length;
+                        nicknamesSize += Encoding.UTF8.GetBytes(_player.Nickname).Length;
                         buildingsSize += 4 + 24 * _player.Buildings.Count;
                     }
                     int clansSize = 4;
 
                     foreach (var _clan in Clans.Values)
                     {
-                        clansSize += System.Text.Encoding.UTF8.GetBytes(_clan.Name).Length +
+                        clansSize += Encoding.UTF8.GetBytes(_clan.Name).Length +
                                      _clan.Members.Count * 4 + 16;
                     }
                     int totalInitSize = 29 + Players.Count * (40 + CharacterAbilities.DataSize) + nicknamesSize +
@@ -498,7 +498,7 @@ public class Server : MonoBehaviour
                         index = CopyBuffer(BitConverter.GetBytes(clan.ID), sendBuffer, index, 0);
                         index = CopyBuffer(BitConverter.GetBytes(clanNameB.Length), sendBuffer, index, 0);
                         index = CopyBuffer(clanNameB, sendBuffer, index, 0);
-                        index = CopyBuffer(BitConverter.GetBytes((clan.Owner?.ID ?? -1)), sendBuffer, index, 0);
+                        index = CopyBuffer(BitConverter.GetBytes(clan.Owner?.ID ?? -1), sendBuffer, index, 0);
                         index = CopyBuffer(BitConverter.GetBytes(clan.Members.Count), sendBuffer, index, 0);
                         for (int i = 0; i < clan.Members.Count; i++)
                         {
@@ -1002,13 +1002,13 @@ public class Server : MonoBehaviour
 
     public static void SpawnMob(World_.Mobs_.Mob mobPref)
     {
-        CoroutineManager.InvokeMethod(new Action(() =>
+        CoroutineManager.InvokeMethod(() =>
         {
             Instantiate(mobPref).Init(mob => {
                 World_.World.Mobs.Add(mob.ID, mob);
                 SendSpawnMob(mob);
             });
-        }), mobPref.RespawnTime);
+        }, mobPref.RespawnTime);
     }
 
     public static void SendSpawnEnvironment(World_.Environment_.Environment environment)
@@ -1030,14 +1030,14 @@ public class Server : MonoBehaviour
     
     public static void SpawnStatue(Statue statuePref)
     {
-        CoroutineManager.InvokeMethod(new Action(() =>
+        CoroutineManager.InvokeMethod(() =>
         {
             Instantiate(statuePref).Init(statue =>
             {
                 World_.World.Statues.Add(statue.ID, statue);
                 SendSpawnStatue(statue);
             });
-        }), statuePref.RespawnTime);
+        }, statuePref.RespawnTime);
     }
 
     public static void SendSpawnStatue(Statue statue)
@@ -1092,13 +1092,13 @@ public class Server : MonoBehaviour
         int clansSize = 4;
         foreach (var _player in Players.Values)
         {
-            nicknamesSize += System.Text.Encoding.UTF8.GetBytes(_player.Nickname).Length;
+            nicknamesSize += Encoding.UTF8.GetBytes(_player.Nickname).Length;
             buildingsSize += 4 + 24 * _player.Buildings.Count;
         }
         
         foreach (var _clan in Clans.Values)
         {
-            clansSize += System.Text.Encoding.UTF8.GetBytes(_clan.Name).Length +
+            clansSize += Encoding.UTF8.GetBytes(_clan.Name).Length +
                          _clan.Members.Count * 4 + 16;
         }
 
@@ -1175,7 +1175,7 @@ public class Server : MonoBehaviour
             index = CopyBuffer(BitConverter.GetBytes(clan.ID), sendBuffer, index, 0);
             index = CopyBuffer(BitConverter.GetBytes(clanNameB.Length), sendBuffer, index, 0);
             index = CopyBuffer(clanNameB, sendBuffer, index, 0);
-            index = CopyBuffer(BitConverter.GetBytes((clan.Owner?.ID ?? -1)), sendBuffer, index, 0);
+            index = CopyBuffer(BitConverter.GetBytes(clan.Owner?.ID ?? -1), sendBuffer, index, 0);
             index = CopyBuffer(BitConverter.GetBytes(clan.Members.Count), sendBuffer, index, 0);
             for (int i = 0; i < clan.Members.Count; i++)
             {
