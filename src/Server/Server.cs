@@ -73,7 +73,7 @@ public class Server : MonoBehaviour
                 case NetworkEventType.DataEvent:
                     if (buffer[0] != 117)
                     {
-                        if (buffer[0] != 1 && buffer[0] != 7)
+                        if (buffer[0] != (byte)ReceiveMessageType.MovePlayer && buffer[0] != (byte)ReceiveMessageType.NoMovePlayer)
                             Debug.Log($"Data: {(ReceiveMessageType)buffer[0]}");
 
                         ExecuteRequest((ReceiveMessageType)buffer[0], host, connection);
